@@ -2,24 +2,20 @@ using System;
 using System.IO;
 using ORiN2.CAO.Provider.Utility;
 
-foreach (var value in new object[] { 42, "Hi", new[] { 1.5, 2.5 } })
-{
-    var flat = new MemoryStream();
-    VariantDeserializer.Serialize(flat, value);
-    Console.WriteLine($"flat   {Convert.ToHexString(flat.ToArray())}");
-    flat.Position = 0;
-    Show(VariantDeserializer.Deserialize(flat));
-}
+Run("flat  ", VariantDeserializer.Serialize, VariantDeserializer.Deserialize, 42, "Hi", new[] { 1.5, 2.5 });
+Run("ranked", VariantDeserializerEx.Serialize, VariantDeserializerEx.Deserialize, 42, "Hi", new[,] { { 1, 2 }, { 3, 4 } });
 
-foreach (var value in new object[] { 42, "Hi", new[,] { { 1, 2 }, { 3, 4 } } })
+static void Run(string layout, Action<Stream, object> serialize, Func<Stream, object> deserialize, params object[] values)
 {
-    var ranked = new MemoryStream();
-    VariantDeserializerEx.Serialize(ranked, value);
-    Console.WriteLine($"ranked {Convert.ToHexString(ranked.ToArray())}");
-    ranked.Position = 0;
-    Show(VariantDeserializerEx.Deserialize(ranked));
+    foreach (var value in values)
+    {
+        var stream = new MemoryStream();
+        serialize(stream, value);
+        Console.WriteLine($"{layout} {Convert.ToHexString(stream.ToArray())}");
+        stream.Position = 0;
+        var back = deserialize(stream);
+        Console.WriteLine(back is Array array
+            ? $"  -> {back.GetType().Name} {{ {string.Join(", ", System.Linq.Enumerable.Cast<object>(array))} }}"
+            : $"  -> {back.GetType().Name} {back}");
+    }
 }
-
-static void Show(object value) => Console.WriteLine(value is Array array
-    ? $"  -> {value.GetType().Name} {{ {string.Join(", ", System.Linq.Enumerable.Cast<object>(array))} }}"
-    : $"  -> {value.GetType().Name} {value}");

@@ -121,20 +121,10 @@ public class VariantSerializationTests
     {
         foreach (var value in EveryType)
         {
-            var flat = new MemoryStream();
-            VariantDeserializer.Serialize(flat, value);
-            flat.Position = 0;
-            Assert.Equal(value, VariantDeserializer.Deserialize(flat));
-
-            var ranked = new MemoryStream();
-            VariantDeserializerEx.Serialize(ranked, value);
-            ranked.Position = 0;
-            Assert.Equal(value, VariantDeserializerEx.Deserialize(ranked));
+            Assert.Equal(value, FromFlat(Flat(value)));
+            Assert.Equal(value, FromRanked(Ranked(value)));
         }
         var cube = new bool[2, 1, 2] { { { true, false } }, { { false, true } } };
-        var stream = new MemoryStream();
-        VariantDeserializerEx.Serialize(stream, cube);
-        stream.Position = 0;
-        Assert.Equal(cube, VariantDeserializerEx.Deserialize(stream));
+        Assert.Equal(cube, FromRanked(Ranked(cube)));
     }
 }
