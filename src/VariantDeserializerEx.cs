@@ -282,6 +282,10 @@ namespace ORiN2.CAO.Provider.Utility
         }
         static object DeserializeImpl(System.IO.Stream st, PosData pos)
         {
+            // Variant arrays can nest to any depth through recursion. This turns very deep input
+            // into an InsufficientExecutionStackException instead of a process-ending stack
+            // overflow.
+            System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
             TypeInfo tInfo = ReadTypeInfo(st, pos);
 
             object ret = null;

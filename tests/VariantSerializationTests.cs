@@ -59,17 +59,23 @@ public class VariantSerializationTests
     }
 
     [Fact]
-    public void FlatDeserializeStopsDeepNesting()
+    public void DeserializeStopsDeepNesting()
     {
         const int depth = 200000;
+        Assert.Throws<InsufficientExecutionStackException>(() => VariantDeserializer.Deserialize(Nested(depth, "0C2001000000")));
+        Assert.Throws<InsufficientExecutionStackException>(() => VariantDeserializerEx.Deserialize(Nested(depth, "0C20010001000000")));
+    }
+
+    static MemoryStream Nested(int depth, string level)
+    {
         var ms = new MemoryStream();
-        ms.Write(BitConverter.GetBytes(depth * 6));
+        ms.Write(BitConverter.GetBytes(depth * level.Length / 2));
         for (int i = 0; i < depth; i++)
         {
-            ms.Write(Convert.FromHexString("0C2001000000"));
+            ms.Write(Convert.FromHexString(level));
         }
         ms.Position = 0;
-        Assert.Throws<InsufficientExecutionStackException>(() => VariantDeserializer.Deserialize(ms));
+        return ms;
     }
 
     [Fact]
