@@ -68,11 +68,12 @@ public class VariantSerializationTests
 
     static MemoryStream Nested(int depth, string level)
     {
+        byte[] levelBytes = Convert.FromHexString(level);
         var ms = new MemoryStream();
-        ms.Write(BitConverter.GetBytes(depth * level.Length / 2));
+        ms.Write(BitConverter.GetBytes(depth * levelBytes.Length));
         for (int i = 0; i < depth; i++)
         {
-            ms.Write(Convert.FromHexString(level));
+            ms.Write(levelBytes);
         }
         ms.Position = 0;
         return ms;
