@@ -18,29 +18,29 @@ namespace ORiN2.CAO.Provider.Utility
         }
         static readonly Dictionary<ushort, Type> READ_VALUE_TYPE_MAP = new Dictionary<ushort, Type>()
         {
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI1, typeof(byte)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I1, typeof(sbyte)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I2, typeof(short)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI2, typeof(ushort)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I4, typeof(int)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI4, typeof(uint)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I8, typeof(long)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI8, typeof(ulong)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R4, typeof(float)},
-            {(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R8, typeof(double)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_UI1, typeof(byte)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_I1, typeof(sbyte)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_I2, typeof(short)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_UI2, typeof(ushort)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_I4, typeof(int)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_UI4, typeof(uint)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_I8, typeof(long)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_UI8, typeof(ulong)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_R4, typeof(float)},
+            {(ushort)System.Runtime.InteropServices.VarEnum.VT_R8, typeof(double)},
         };
         static readonly Dictionary<Type, ushort> WRITE_VALUE_TYPE_MAP = new Dictionary<Type, ushort>()
         {
-            {typeof(byte), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI1},
-            {typeof(sbyte), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I1},
-            {typeof(short), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I2},
-            {typeof(ushort), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI2},
-            {typeof(int), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I4},
-            {typeof(uint), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI4},
-            {typeof(long), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I8},
-            {typeof(ulong), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI8},
-            {typeof(float), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R4},
-            {typeof(double), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R8},
+            {typeof(byte), (ushort)System.Runtime.InteropServices.VarEnum.VT_UI1},
+            {typeof(sbyte), (ushort)System.Runtime.InteropServices.VarEnum.VT_I1},
+            {typeof(short), (ushort)System.Runtime.InteropServices.VarEnum.VT_I2},
+            {typeof(ushort), (ushort)System.Runtime.InteropServices.VarEnum.VT_UI2},
+            {typeof(int), (ushort)System.Runtime.InteropServices.VarEnum.VT_I4},
+            {typeof(uint), (ushort)System.Runtime.InteropServices.VarEnum.VT_UI4},
+            {typeof(long), (ushort)System.Runtime.InteropServices.VarEnum.VT_I8},
+            {typeof(ulong), (ushort)System.Runtime.InteropServices.VarEnum.VT_UI8},
+            {typeof(float), (ushort)System.Runtime.InteropServices.VarEnum.VT_R4},
+            {typeof(double), (ushort)System.Runtime.InteropServices.VarEnum.VT_R8},
         };
 
         #region Deserialize functions
@@ -291,10 +291,10 @@ namespace ORiN2.CAO.Provider.Utility
             object ret = null;
             // The VT_ARRAY flag marks an array. With it set, the remaining bits give the element
             // type.
-            bool isArray = (tInfo.vt & (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_ARRAY) != 0;
+            bool isArray = (tInfo.vt & (ushort)System.Runtime.InteropServices.VarEnum.VT_ARRAY) != 0;
             if (isArray)
             {
-                ushort vt = (ushort)(tInfo.vt & ~(ushort)(System.Runtime.InteropServices.ComTypes.VARENUM.VT_ARRAY));
+                ushort vt = (ushort)(tInfo.vt & ~(ushort)(System.Runtime.InteropServices.VarEnum.VT_ARRAY));
                 // Numeric element types are copied as one block. Other types take the per-element
                 // paths below, and unknown types throw.
                 if (READ_VALUE_TYPE_MAP.ContainsKey(vt))
@@ -303,21 +303,21 @@ namespace ORiN2.CAO.Provider.Utility
                 }
                 else
                 {
-                    switch (tInfo.vt & ~(ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_ARRAY)
+                    switch (tInfo.vt & ~(ushort)System.Runtime.InteropServices.VarEnum.VT_ARRAY)
                     {
-                        case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_CY:
+                        case (ushort)System.Runtime.InteropServices.VarEnum.VT_CY:
                             ret = ReadCYArray(st, pos, ref tInfo);
                             break;
-                        case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_DATE:
+                        case (ushort)System.Runtime.InteropServices.VarEnum.VT_DATE:
                             ret = ReadDateTimeArray(st, tInfo, pos);
                             break;
-                        case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BSTR:
+                        case (ushort)System.Runtime.InteropServices.VarEnum.VT_BSTR:
                             ret = ReadStringArray(st, tInfo, pos);
                             break;
-                        case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_VARIANT:
+                        case (ushort)System.Runtime.InteropServices.VarEnum.VT_VARIANT:
                             ret = ReadVariantArray(st, tInfo, pos);
                             break;
-                        case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BOOL:
+                        case (ushort)System.Runtime.InteropServices.VarEnum.VT_BOOL:
                             ret = ReadBoolArray(st, tInfo, pos);
                             break;
                         default:
@@ -335,54 +335,54 @@ namespace ORiN2.CAO.Provider.Utility
                 }
                 switch (tInfo.vt)
                 {
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_EMPTY:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_EMPTY:
                         ret = null;
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_NULL:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_NULL:
                         ret = DBNull.Value;
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I1:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_I1:
                         ret = ReadValue<sbyte>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI1:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_UI1:
                         ret = ReadValue<byte>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I2:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_I2:
                         ret = ReadValue<short>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI2:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_UI2:
                         ret = ReadValue<ushort>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I4:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_I4:
                         ret = ReadValue<int>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI4:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_UI4:
                         ret = ReadValue<uint>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_I8:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_I8:
                         ret = ReadValue<long>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_UI8:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_UI8:
                         ret = ReadValue<ulong>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R4:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_R4:
                         ret = ReadValue<float>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_R8:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_R8:
                         ret = ReadValue<double>(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_CY:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_CY:
                         long cy = ReadValue<long>(st, pos);
                         decimal dec = (decimal)cy;
                         ret = dec / 10000;
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_DATE:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_DATE:
                         ret = ReadDateTime(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BSTR:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_BSTR:
                         ret = ReadString(st, pos);
                         break;
-                    case (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BOOL:
+                    case (ushort)System.Runtime.InteropServices.VarEnum.VT_BOOL:
                         // Any nonzero short reads as true, while the writer always emits -1 for
                         // true.
                         ret = ReadValue<short>(st, pos) == 0 ? false : true;
@@ -478,7 +478,7 @@ namespace ORiN2.CAO.Provider.Utility
         /// <param name="?"></param>
         static void WriteValueArray(System.IO.Stream st, Type dataType, ushort type, Array val)
         {
-            type = (ushort)((ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_ARRAY | type);
+            type = (ushort)((ushort)System.Runtime.InteropServices.VarEnum.VT_ARRAY | type);
             List<uint> lengthList = new List<uint>();
             for (int i = 0; i < val.Rank; i++) lengthList.Add((uint)val.GetLength(i));
             WriteHeaderEx(st, type, (ushort)val.Rank, lengthList);
@@ -518,7 +518,7 @@ namespace ORiN2.CAO.Provider.Utility
         }
         static void WriteVariantArray(System.IO.Stream st, Array objList)
         {
-            WriteArrayHeader(st, (ushort)(System.Runtime.InteropServices.ComTypes.VARENUM.VT_VARIANT), objList);
+            WriteArrayHeader(st, (ushort)(System.Runtime.InteropServices.VarEnum.VT_VARIANT), objList);
             WriteVariantArrayValue<object>(st, new List<int>(), objList, (wst, x) => SerializeImpl(wst, x));
             return;
         }
@@ -526,12 +526,12 @@ namespace ORiN2.CAO.Provider.Utility
         {
             List<uint> lengthList = new List<uint>();
             for (int i = 0; i < objList.Rank; i++) lengthList.Add((uint)objList.GetLength(i));
-            WriteHeaderEx(st, (ushort)((ushort)(System.Runtime.InteropServices.ComTypes.VARENUM.VT_ARRAY) | type), (ushort)objList.Rank, lengthList);
+            WriteHeaderEx(st, (ushort)((ushort)(System.Runtime.InteropServices.VarEnum.VT_ARRAY) | type), (ushort)objList.Rank, lengthList);
 
         }
         static void WriteStringArray(System.IO.Stream st, Array strList)
         {
-            WriteArrayHeader(st, (ushort)(System.Runtime.InteropServices.ComTypes.VARENUM.VT_BSTR), strList);
+            WriteArrayHeader(st, (ushort)(System.Runtime.InteropServices.VarEnum.VT_BSTR), strList);
             WriteVariantArrayValue<string>(st, new List<int>(), strList, (wst, x) => WriteString(wst, x));
             return;
         }
@@ -541,20 +541,20 @@ namespace ORiN2.CAO.Provider.Utility
             // decimal place are lost. For example, 1.23456m is written as 12345. Values outside
             // the long range throw.
             Array conv = ConvertArrayType<decimal, long>(cyList, x => (long)(x * 10000));
-            WriteValueArray(st, typeof(long), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_CY, conv);
+            WriteValueArray(st, typeof(long), (ushort)System.Runtime.InteropServices.VarEnum.VT_CY, conv);
             return;
         }
         static void WriteDateTimeArray(System.IO.Stream st, Array arr)
         {
             Array conv = ConvertArrayType<DateTime, double>(arr, x => x.ToOADate());
-            WriteValueArray(st, typeof(double), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_DATE, conv);
+            WriteValueArray(st, typeof(double), (ushort)System.Runtime.InteropServices.VarEnum.VT_DATE, conv);
             return;
         }
         static void WriteBoolArray(System.IO.Stream st, Array arr)
         {
             // True is written as -1, matching VARIANT_TRUE, and false as 0.
             Array conv = ConvertArrayType<bool, short>(arr, x => x ? (short)-1 : (short)0);
-            WriteValueArray(st, typeof(short), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BOOL, conv);
+            WriteValueArray(st, typeof(short), (ushort)System.Runtime.InteropServices.VarEnum.VT_BOOL, conv);
             return;
         }
         /// <summary>
@@ -660,12 +660,12 @@ namespace ORiN2.CAO.Provider.Utility
             {
                 // Null and DBNull still write a full rank-1, length-1 header so the reader can
                 // check the shape, but they write no value bytes.
-                WriteHeader(st, (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_EMPTY, 1);
+                WriteHeader(st, (ushort)System.Runtime.InteropServices.VarEnum.VT_EMPTY, 1);
                 return;
             }
             else if (obj is System.DBNull)
             {
-                WriteHeader(st, (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_NULL, 1);
+                WriteHeader(st, (ushort)System.Runtime.InteropServices.VarEnum.VT_NULL, 1);
                 return;
             }
             // Strings do not implement IList<>, so a string goes on to the scalar path and is not
@@ -730,23 +730,23 @@ namespace ORiN2.CAO.Provider.Utility
                 else if (obj is decimal)
                 {   //Decimal (CY)
                     // The decimal is scaled by 10000 and truncated, the same as in WriteCyArray.
-                    WriteValue(st, typeof(long), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_CY, (long)((decimal)obj * 10000));
+                    WriteValue(st, typeof(long), (ushort)System.Runtime.InteropServices.VarEnum.VT_CY, (long)((decimal)obj * 10000));
                     return;
                 }
                 else if (obj is DateTime)
                 {   //DateTime (DATE)
-                    WriteValue(st, typeof(double), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_DATE, ((DateTime)obj).ToOADate());
+                    WriteValue(st, typeof(double), (ushort)System.Runtime.InteropServices.VarEnum.VT_DATE, ((DateTime)obj).ToOADate());
                     return;
                 }
                 else if (obj is String)
                 {   //String
-                    WriteHeader(st, (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BSTR, 1);
+                    WriteHeader(st, (ushort)System.Runtime.InteropServices.VarEnum.VT_BSTR, 1);
                     WriteString(st, (string)obj);
                     return;
                 }
                 else if (obj is bool)
                 {   //Bool
-                    WriteValue(st, typeof(Int16), (ushort)System.Runtime.InteropServices.ComTypes.VARENUM.VT_BOOL, ((bool)obj ? (Int16)(-1) : (Int16)0));
+                    WriteValue(st, typeof(Int16), (ushort)System.Runtime.InteropServices.VarEnum.VT_BOOL, ((bool)obj ? (Int16)(-1) : (Int16)0));
                     return;
                 }
                 else
