@@ -84,7 +84,7 @@ namespace ORiN2.CAO.Provider.Utility
         //残りデータ長確認
         private static void CheckRemaining(PosData pos, ulong required)
         {
-            if (pos != null && required > (ulong)(pos.Length - pos.Pos))
+            if (pos != null && required > pos.Length - pos.Pos)
             {
                 throw new IndexOutOfRangeException();
             }
@@ -210,11 +210,11 @@ namespace ORiN2.CAO.Provider.Utility
             RuntimeHelpers.EnsureSufficientExecutionStack();
             var tInfo = ReadTypeInfo(st, pos);
             object retObj = null; 
-            if (0 != ((int)tInfo.vt & VT_ARRAY))
+            if (0 != (tInfo.vt & VT_ARRAY))
             {
                 // Masking off the array flag leaves the element type. For example, 0x2003 becomes
                 // 3, which reads as Int32[].
-                var vt = (int)tInfo.vt & ~VT_ARRAY;
+                var vt = tInfo.vt & ~VT_ARRAY;
                 switch (vt)
                 {
                     case VT_I1: retObj = ReadValueArray<sbyte>(st, tInfo, pos); break;
@@ -491,7 +491,7 @@ namespace ORiN2.CAO.Provider.Utility
                     {
                         // True is written as -1, all bits set, following the OLE VARIANT_TRUE
                         // convention. False is written as 0.
-                        wBuf[i] = tmp[i] ? unchecked((short)TRUE_Val) : FALSE_Val;
+                        wBuf[i] = tmp[i] ? TRUE_Val : FALSE_Val;
                     }
                     WriteValueArray<Int16>(st, VT_BOOL, wBuf);
                 }
@@ -563,7 +563,7 @@ namespace ORiN2.CAO.Provider.Utility
                 }
                 else if (obj is bool)
                 {
-                    WriteValue<Int16>(st, VT_BOOL, (bool)obj ? unchecked((short)TRUE_Val) : FALSE_Val);
+                    WriteValue<Int16>(st, VT_BOOL, (bool)obj ? TRUE_Val : FALSE_Val);
                 }
                 else
                 {

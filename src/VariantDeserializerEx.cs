@@ -303,7 +303,7 @@ namespace ORiN2.CAO.Provider.Utility
                 }
                 else
                 {
-                    switch (tInfo.vt & ~(ushort)System.Runtime.InteropServices.VarEnum.VT_ARRAY)
+                    switch (vt)
                     {
                         case (ushort)System.Runtime.InteropServices.VarEnum.VT_CY:
                             ret = ReadCYArray(st, pos, ref tInfo);
@@ -372,9 +372,7 @@ namespace ORiN2.CAO.Provider.Utility
                         ret = ReadValue<double>(st, pos);
                         break;
                     case (ushort)System.Runtime.InteropServices.VarEnum.VT_CY:
-                        long cy = ReadValue<long>(st, pos);
-                        decimal dec = (decimal)cy;
-                        ret = dec / 10000;
+                        ret = (decimal)ReadValue<long>(st, pos) / 10000;
                         break;
                     case (ushort)System.Runtime.InteropServices.VarEnum.VT_DATE:
                         ret = ReadDateTime(st, pos);
