@@ -580,9 +580,9 @@ namespace ORiN2.CAO.Provider.Utility
             using (var lengthSt = new MemoryStream())
             {
                 SerializeImpl(lengthSt, obj);
-                var dataLength = lengthSt.ToArray();
-                st.Write(BitConverter.GetBytes((UInt32)dataLength.Length), 0, sizeof(UInt32));
-                st.Write(dataLength, 0, dataLength.Length);
+                var data = lengthSt.ToArray();
+                st.Write(BitConverter.GetBytes((UInt32)data.Length), 0, sizeof(UInt32));
+                st.Write(data, 0, data.Length);
             }
         }
     }
